@@ -57,9 +57,9 @@ public sealed class StdioTransport : IAsyncDisposable
         return Task.Run(ReadLoopAsync);
     }
 
-    public async Task WriteEventAsync(string? id, ControlEvent ev)
+    public async Task WriteEventAsync(string? requestId, ControlEvent ev)
     {
-        var envelope = new OutboundEnvelope { Kind = "event", Id = id, Event = ev };
+        var envelope = new OutboundEnvelope { Kind = "event", Id = requestId, Event = ev };
         await WriteEnvelopeAsync(envelope).ConfigureAwait(false);
     }
 

@@ -76,9 +76,11 @@ public sealed class DeviceWatcherService : IAsyncDisposable
         await _transport.WriteEventAsync(requestId: null,
             new ControlEvent { Type = "scan.started" }).ConfigureAwait(false);
 
-        // The token source is created after scan.started is written, and nothing starts
-        // ExpiryLoopAsync or DeadlineAsync with it here.
+        // The token source is created after scan.started is written; it ends the expiry loop and
+        // the deadline when the scan stops.
         _scanCts = new CancellationTokenSource();
+        _ = ExpiryLoopAsync(TimeSpan.FromMilliseconds(sliceMs), _scanCts.Token);
+        _ = DeadlineAsync(TimeSpan.FromMilliseconds(totalTimeoutMs), _scanCts.Token);
     }
 
     private void AttachHandlers(DeviceWatcher w)

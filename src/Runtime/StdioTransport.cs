@@ -96,9 +96,9 @@ public sealed class StdioTransport : IAsyncDisposable
     private async Task WriteEnvelopeAsync(OutboundEnvelope envelope)
     {
         var json = JsonSerializer.Serialize(envelope, JsonOptions);
-        // Serialization happens outside the lock to keep it short; waiting uses the shutdown
-        // token, so writes after shutdown throw OperationCanceledException instead of writing.
-        await _writeLock.WaitAsync(_cts.Token).ConfigureAwait(false);
+        // Serialization happens outside the lock to keep it short; waiting ignores the shutdown
+        // token, so what is disposed after shutdown, such as open rfcomm sessions, still reports.
+        await _writeLock.WaitAsync().ConfigureAwait(false);
         try
         {
             await _stdoutWriter.WriteLineAsync(json).ConfigureAwait(false);
@@ -153,8 +153,6 @@ public sealed class StdioTransport : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // If the token is already cancelled this write itself throws, and the exception leaves
-            // the loop.
             await WriteErrorAsync(null, "stdin-loop", ex.Message).ConfigureAwait(false);
         }
         finally

@@ -52,6 +52,8 @@ public sealed class RfcommTests : IDisposable
         _helper.Send($$$"""{"id":"d","op":"rfcomm.disconnect","args":{"sessionId":"{{{sessionId}}}"}}""");
         Assert.True(IsEvent(_helper.Reply("d"), "rfcomm.disconnected"));
         Assert.Equal(0, device.Read(buffer));
+        _helper.Send("""{"id":"after","op":"paired.snapshot"}""");
+        Assert.False(IsEvent(_helper.Until(e => IsEvent(e, "rfcomm.disconnected") || IsEvent(e, "paired.snapshot")), "rfcomm.disconnected"));
     }
 
     [Fact]

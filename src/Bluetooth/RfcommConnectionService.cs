@@ -218,6 +218,8 @@ public sealed class RfcommConnectionService : IAsyncDisposable
                 }
             }
             catch (OperationCanceledException) { }
+            // A read ended by the session's own disposal is not a failure to report.
+            catch (Exception) when (token.IsCancellationRequested) { }
             catch (Exception ex)
             {
                 // A read failure reports the session as disconnected, but the session is not
@@ -234,7 +236,7 @@ public sealed class RfcommConnectionService : IAsyncDisposable
         public async ValueTask DisposeAsync()
         {
             // Cancelling only stops the loop between reads; a LoadAsync already pending ends when
-            // the socket is disposed below, typically via an exception caught by the loop.
+            // the socket is disposed below, typically via an exception that the loop drops.
             _readCts?.Cancel();
             // DetachStream before Dispose so disposing the writer does not also close the socket
             // stream out of order; failures are ignored so every resource still gets released.

@@ -8,7 +8,7 @@ namespace Windows.Networking
 {
     public sealed class HostName
     {
-        public HostName(string hostName) => RawName = hostName;
+        internal HostName(string hostName) => RawName = hostName;
 
         internal string RawName { get; }
     }

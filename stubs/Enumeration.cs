@@ -7,7 +7,7 @@ namespace Windows.Devices.Enumeration;
 
 public enum DeviceInformationKind { AssociationEndpoint }
 
-public enum DeviceWatcherStatus { Created, Started, EnumerationCompleted, Stopped }
+public enum DeviceWatcherStatus { Created, Started, EnumerationCompleted, Stopping, Stopped }
 
 [Flags]
 public enum DevicePairingKinds { ConfirmOnly = 1, DisplayPin = 2, ProvidePin = 4, ConfirmPinMatch = 8 }
@@ -112,14 +112,19 @@ public sealed class DeviceWatcher
         }
     }
 
+    /// <summary>As with a radio, the stop completes later: Stopped is raised after Stop returns.</summary>
     public void Stop()
     {
         lock (_gate)
         {
             _timer?.Dispose();
-            Status = DeviceWatcherStatus.Stopped;
-            Stopped?.Invoke(this, new object());
+            Status = DeviceWatcherStatus.Stopping;
         }
+        Task.Delay(100).ContinueWith(_ =>
+        {
+            lock (_gate) Status = DeviceWatcherStatus.Stopped;
+            Stopped?.Invoke(this, new object());
+        });
     }
 }
 

@@ -57,6 +57,19 @@ public sealed class RfcommTests : IDisposable
     }
 
     [Fact]
+    public void A_link_the_device_closes_is_reported_and_removed()
+    {
+        var (device, sessionId) = Connect();
+
+        device.Close();
+
+        var closed = _helper.Until(e => IsEvent(e, "rfcomm.disconnected")).GetProperty("event");
+        Assert.Equal(sessionId, closed.GetProperty("sessionId").GetString());
+        _helper.Send($$$"""{"id":"w","op":"rfcomm.write","args":{"sessionId":"{{{sessionId}}}","dataB64":"AA=="}}""");
+        Assert.Equal("no-session", _helper.Reply("w").GetProperty("error").GetProperty("code").GetString());
+    }
+
+    [Fact]
     public void Bad_addresses_missing_services_unknown_sessions_and_bad_base64_are_errors()
     {
         _helper.Send("""{"id":"a","op":"rfcomm.connect","args":{"address":"00:21:13"}}""");

@@ -47,6 +47,20 @@ public class ScanTests
     }
 
     [Fact]
+    public void A_scan_started_during_another_stops_only_at_its_own_end()
+    {
+        using var helper = new HelperProcess([InRange[0]]);
+
+        helper.Send("""{"id":"s","op":"scan.start"}""");
+        helper.Until(e => AddedAddress(e) == "98:D3:31:F5:2A:07");
+        helper.Send("""{"id":"r","op":"scan.start","args":{"totalTimeoutMs":1500}}""");
+        helper.Until(e => IsEvent(e, "scan.started"));
+
+        Assert.True(IsEvent(helper.Until(e => IsEvent(e, "scan.stopped") || IsEvent(e, "device.updated")), "device.updated"));
+        helper.Until(e => IsEvent(e, "scan.stopped"), timeoutMs: 2000);
+    }
+
+    [Fact]
     public void A_device_not_seen_within_the_expiry_is_removed()
     {
         using var helper = new HelperProcess([InRange[0]]);

@@ -40,8 +40,11 @@ public sealed class DeviceWatcherService : IAsyncDisposable
     public async Task StartAsync(int totalTimeoutMs, int sliceMs, int scanExpiryMs)
     {
         // A running scan is stopped first, so its watchers and token source are never orphaned
-        // when a new scan starts.
+        // when a new scan starts. Their Stopped is detached, so a late one cannot end the new scan.
+        var previous = new[] { _unpairedWatcher, _pairedWatcher };
         await StopAsync().ConfigureAwait(false);
+        foreach (var w in previous)
+            if (w != null) w.Stopped -= OnStopped;
         _scanExpiry = TimeSpan.FromMilliseconds(scanExpiryMs);
         // Clearing both maps under the lock keeps late callbacks from the previous watchers from
         // racing the reset.

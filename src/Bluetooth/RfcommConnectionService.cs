@@ -83,7 +83,8 @@ public sealed class RfcommConnectionService : IAsyncDisposable
         }
 
         var sessionId = Guid.NewGuid().ToString("N");
-        var session = new Session(sessionId, address, socket, _transport);
+        var session = new Session(sessionId, address, socket, _transport,
+            reason => DisconnectInternalAsync(sessionId, reason));
         // Registered before the read loop starts so incoming data can only arrive for a session
         // that writes and disconnects can already find.
         _sessions[sessionId] = session;
@@ -159,17 +160,20 @@ public sealed class RfcommConnectionService : IAsyncDisposable
         private readonly string _address;
         private readonly StreamSocket _socket;
         private readonly StdioTransport _transport;
+        private readonly Func<string?, Task> _onClosed;
         private readonly DataWriter _writer;
         private readonly DataReader _reader;
         private CancellationTokenSource? _readCts;
         private readonly SemaphoreSlim _writeLock = new(1, 1);
 
-        public Session(string sessionId, string address, StreamSocket socket, StdioTransport transport)
+        public Session(string sessionId, string address, StreamSocket socket, StdioTransport transport,
+            Func<string?, Task> onClosed)
         {
             _sessionId = sessionId;
             _address = address;
             _socket = socket;
             _transport = transport;
+            _onClosed = onClosed;
             _writer = new DataWriter(socket.OutputStream) { ByteOrder = ByteOrder.LittleEndian };
             _reader = new DataReader(socket.InputStream)
             {
@@ -209,9 +213,13 @@ public sealed class RfcommConnectionService : IAsyncDisposable
                     // With Partial options LoadAsync completes as soon as any bytes arrive, up to
                     // 8192, so chunks are forwarded without waiting for a full buffer.
                     var count = await _reader.LoadAsync(8192);
-                    // Zero bytes means the remote closed the stream; the loop ends without
-                    // emitting a disconnected event and the session stays in the dictionary.
-                    if (count == 0) break;
+                    // Zero bytes means the remote closed the stream; the session is removed and
+                    // reported as disconnected.
+                    if (count == 0)
+                    {
+                        await _onClosed("remote-closed").ConfigureAwait(false);
+                        break;
+                    }
                     var buf = new byte[count];
                     _reader.ReadBytes(buf);
                     await _transport.WriteBinaryAsync(_sessionId, buf).ConfigureAwait(false);
@@ -222,14 +230,8 @@ public sealed class RfcommConnectionService : IAsyncDisposable
             catch (Exception) when (token.IsCancellationRequested) { }
             catch (Exception ex)
             {
-                // A read failure reports the session as disconnected, but the session is not
-                // removed or disposed here.
-                await _transport.WriteEventAsync(null, new ControlEvent
-                {
-                    Type = "rfcomm.disconnected",
-                    SessionId = _sessionId,
-                    Reason = ex.Message,
-                }).ConfigureAwait(false);
+                // A read failure removes the session and reports it as disconnected.
+                await _onClosed(ex.Message).ConfigureAwait(false);
             }
         }
 

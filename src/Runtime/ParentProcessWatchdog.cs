@@ -77,5 +77,9 @@ public sealed class ParentProcessWatchdog
         {
             // Normal shutdown path.
         }
+        finally
+        {
+            parent.Dispose();
+        }
     }
 }

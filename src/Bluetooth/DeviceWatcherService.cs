@@ -24,13 +24,13 @@ public sealed class DeviceWatcherService : IAsyncDisposable
 
     private readonly StdioTransport _transport;
     private DeviceWatcher? _unpairedWatcher;
-    private DeviceWatcher? _pairedWatcher;   // A7 — AQS kind=Paired for paired-cache enumeration
+    private DeviceWatcher? _pairedWatcher;   // AQS kind=Paired for paired-cache enumeration
     private CancellationTokenSource? _scanCts;
-    private volatile bool _pairedCacheReplayed;  // A7
+    private volatile bool _pairedCacheReplayed;
     private TimeSpan _scanExpiry = TimeSpan.FromSeconds(6);
     private readonly Dictionary<string, (BluetoothDeviceDto Dto, DateTimeOffset SeenAt)> _seen = new();
     private readonly object _seenLock = new();
-    private readonly Dictionary<string, BluetoothDeviceDto> _pairedCandidates = new(); // A7 live paired candidates awaiting a signal-strength update
+    private readonly Dictionary<string, BluetoothDeviceDto> _pairedCandidates = new(); // live paired candidates awaiting a signal-strength update
 
     public DeviceWatcherService(StdioTransport transport)
     {
@@ -53,7 +53,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
         _sliceCount = 0;
         _stoppedEmitted = 0;
 
-        // A7 — one watcher per pairing state. The paired watcher's handlers
+        // One watcher per pairing state. The paired watcher's handlers
         // receive the paired-cache replay as well as later updates.
         _unpairedWatcher = DeviceInformation.CreateWatcher(
             BluetoothDevice.GetDeviceSelectorFromPairingState(false),
@@ -88,7 +88,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
 
     private void AttachHandlers(DeviceWatcher w)
     {
-        // A7 — Removed, EnumerationCompleted and Stopped are handled the same
+        // Removed, EnumerationCompleted and Stopped are handled the same
         // way for both watchers.
         w.Removed += OnRemoved;
         w.EnumerationCompleted += OnEnumerationCompleted;
@@ -157,7 +157,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
     }
 
     /// <summary>
-    /// A7 live-discovery path.
+    /// Live-discovery path.
     /// Not-paired incoming broadcasts emit IMMEDIATELY. Paired entries are
     /// staged in _pairedCandidates and only emitted once the paired cache has
     /// been replayed and an Updated carries a signal strength.
@@ -186,7 +186,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
 
     private void OnPairedAdded(DeviceWatcher sender, DeviceInformation info)
     {
-        // A7 contract: paired devices are staged here; device.added fires
+        // Paired devices are staged here; device.added fires
         // later from OnPairedUpdated.
         lock (_seenLock)
         {

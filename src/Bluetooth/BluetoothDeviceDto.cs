@@ -23,5 +23,5 @@ public sealed class BluetoothDeviceDto
     /// Defaults to "live" when the source is not set.
     /// </summary>
     [JsonPropertyName("source")]
-    public string Source { get; init; } = "live";
+    public string Source { get; init; } = BluetoothDeviceSourceLiteral.Live;
 }

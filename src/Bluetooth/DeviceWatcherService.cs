@@ -151,7 +151,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
         }
         // Every device in the snapshot is tagged "paired-cache" so it can be told apart from live
         // entries.
-        var devices = infos.Select(info => ToDto(info, "paired-cache")).ToList();
+        var devices = infos.Select(info => ToDto(info, BluetoothDeviceSourceLiteral.PairedCache)).ToList();
         await _transport.WriteEventAsync(requestId, new ControlEvent
             { Type = "paired.snapshot", Devices = devices }).ConfigureAwait(false);
     }
@@ -191,7 +191,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
         lock (_seenLock)
         {
             // Re-adding the same id overwrites the staged entry and resets its merged state.
-            _pairedCandidates[info.Id] = ToDto(info, "live");
+            _pairedCandidates[info.Id] = ToDto(info, BluetoothDeviceSourceLiteral.Live);
         }
     }
 
@@ -300,7 +300,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
 
     private async Task ReportAsync(DeviceInformation info, bool removed)
     {
-        var dto = ToDto(info, source: "live");
+        var dto = ToDto(info, source: BluetoothDeviceSourceLiteral.Live);
         lock (_seenLock)
         {
             // A repeated Added for the same id overwrites the entry and sends device.added again.

@@ -50,7 +50,7 @@ public sealed class DeviceWatcherService : IAsyncDisposable
         // racing the reset.
         lock (_seenLock) { _seen.Clear(); _pairedCandidates.Clear(); }
         _pairedCacheReplayed = false;
-        _sliceCount = 0;
+        _enumerationCompletedCount = 0;
         _stoppedEmitted = 0;
 
         // One watcher per pairing state. The paired watcher's handlers
@@ -271,11 +271,11 @@ public sealed class DeviceWatcherService : IAsyncDisposable
 
     // Counts EnumerationCompleted callbacks from both watchers for diagnostic
     // purposes.
-    private int _sliceCount;
+    private int _enumerationCompletedCount;
 
     private void OnEnumerationCompleted(DeviceWatcher sender, object args)
     {
-        _sliceCount++;
+        _enumerationCompletedCount++;
     }
 
     // Stopped is the terminal event of a watcher. One-terminal-per-request:
@@ -413,12 +413,12 @@ public sealed class DeviceWatcherService : IAsyncDisposable
             return deviceId[(idx + 1)..];
 
         // Fallback: case-insensitive search for the "Bluetooth" token.
-        const string bleToken = "Bluetooth";
+        const string bluetoothToken = "Bluetooth";
         // This is only reached when the id has no usable '-'. A token at the very end yields an
         // empty address.
-        var tokIdx = deviceId.LastIndexOf(bleToken, StringComparison.OrdinalIgnoreCase);
+        var tokIdx = deviceId.LastIndexOf(bluetoothToken, StringComparison.OrdinalIgnoreCase);
         if (tokIdx >= 0)
-            return deviceId[(tokIdx + bleToken.Length)..];
+            return deviceId[(tokIdx + bluetoothToken.Length)..];
 
         return deviceId;
     }
